@@ -247,7 +247,7 @@ namespace Com.Toolkit.SiemensS7
                     if (read_result2.IsSuccess)
                         datas = new int[1] { read_result2.Content };
                     else
-                        message = read_result2.Message;
+                        System.Diagnostics.Trace.Write(read_result2.Message, "error");
                     connect = read_result2.IsSuccess;
                     break;
                 case "int[]":

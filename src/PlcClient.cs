@@ -212,7 +212,6 @@ namespace Com.Toolkit.SiemensS7
         //  data转换函数
         private int[] converToData(PlcItemParam param)
         {
-            string message = string.Empty;
             int[] datas = null; //  返回值
             // DataType is compared lower-cased. "short" and "int" return one-element arrays; the
             // array types read Length elements. Any other type is read as Length shorts. Length is

@@ -220,50 +220,50 @@ namespace Com.Toolkit.SiemensS7
             switch (datatype)
             {
                 case "short":
-                    var read_result = client.ReadInt16(param.OpcKey);
-                    if (read_result.IsSuccess)
-                        datas = new int[1] { read_result.Content };
+                    var read_short = client.ReadInt16(param.OpcKey);
+                    if (read_short.IsSuccess)
+                        datas = new int[1] { read_short.Content };
                     else
-                        System.Diagnostics.Trace.Write(read_result.Message, "error");
+                        System.Diagnostics.Trace.Write(read_short.Message, "error");
 
                     // Each branch sets connect to that read's success, so one failed item marks
                     // the whole controller disconnected.
-                    connect = read_result.IsSuccess;
+                    connect = read_short.IsSuccess;
                     break;
                 case "short[]":
-                    var read_result1 = client.ReadInt16(param.OpcKey, (ushort)param.Length);
+                    var read_shorts = client.ReadInt16(param.OpcKey, (ushort)param.Length);
 
-                    if (read_result1.IsSuccess)
-                        datas = read_result1.Content.Select(x => (int)x).ToArray();
+                    if (read_shorts.IsSuccess)
+                        datas = read_shorts.Content.Select(x => (int)x).ToArray();
                     else
                         System.Diagnostics.Trace.Write(string.Format("converToData.client.ReadInt16,opcKey: {0} length: {1} msg:{2}",
-                            param.OpcKey, param.Length, read_result1.Message), "error");
+                            param.OpcKey, param.Length, read_shorts.Message), "error");
 
-                    connect = read_result1.IsSuccess;
+                    connect = read_shorts.IsSuccess;
                     break;
                 case "int":
-                    var read_result2 = client.ReadInt32(param.OpcKey);
-                    if (read_result2.IsSuccess)
-                        datas = new int[1] { read_result2.Content };
+                    var read_int = client.ReadInt32(param.OpcKey);
+                    if (read_int.IsSuccess)
+                        datas = new int[1] { read_int.Content };
                     else
-                        System.Diagnostics.Trace.Write(read_result2.Message, "error");
-                    connect = read_result2.IsSuccess;
+                        System.Diagnostics.Trace.Write(read_int.Message, "error");
+                    connect = read_int.IsSuccess;
                     break;
                 case "int[]":
-                    var read_result3 = client.ReadInt32(param.OpcKey, (ushort)param.Length);
-                    if (read_result3.IsSuccess)
-                        datas = read_result3.Content;
+                    var read_ints = client.ReadInt32(param.OpcKey, (ushort)param.Length);
+                    if (read_ints.IsSuccess)
+                        datas = read_ints.Content;
                     else
-                        System.Diagnostics.Trace.Write(read_result3.Message, "error");
-                    connect = read_result3.IsSuccess;
+                        System.Diagnostics.Trace.Write(read_ints.Message, "error");
+                    connect = read_ints.IsSuccess;
                     break;
                 default:
-                    var read_result4 = client.ReadInt16(param.OpcKey, (ushort)param.Length);
-                    if (read_result4.IsSuccess)
-                        datas = read_result4.Content.Select(x => (int)x).ToArray();
+                    var read_other = client.ReadInt16(param.OpcKey, (ushort)param.Length);
+                    if (read_other.IsSuccess)
+                        datas = read_other.Content.Select(x => (int)x).ToArray();
                     else
-                        System.Diagnostics.Trace.Write(read_result4.Message, "error");
-                    connect = read_result4.IsSuccess;
+                        System.Diagnostics.Trace.Write(read_other.Message, "error");
+                    connect = read_other.IsSuccess;
                     break;
             }
             return datas;

@@ -111,13 +111,11 @@ namespace Com.Toolkit.SiemensS7
                 // fails without touching the controller.
                 if (typeof(T).FullName == "System.Int32")
                 {
-                    int[] intdata = data as int[];
-                    write = client.Write(address, intdata);
+                    write = client.Write(address, data as int[]);
                 }
                 else if (typeof(T).FullName == "System.Int16")
                 {
-                    short[] intdata = data as short[];
-                    write = client.Write(address, intdata);
+                    write = client.Write(address, data as short[]);
                 }
                 else
                 {

@@ -74,7 +74,7 @@ namespace Com.Toolkit.SiemensS7
             }
         }
         //  断开连接
-        public bool DisConcentServer()
+        public bool DisconnectServer()
         {
             try
             {

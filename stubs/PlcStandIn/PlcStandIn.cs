@@ -60,9 +60,9 @@ namespace PlcStandIn
                     new Thread(() => Serve(c)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
             {
-                //  stopped
+                //  stopped, also before the first accept began
             }
         }
 
